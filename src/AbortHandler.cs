@@ -281,9 +281,8 @@ namespace Agilent.Physics
             m_AutoTimer = new Timer(new TimerCallback(this.DoAutoTimeout));
             m_TimedOut = false;
             m_Disposed = false;
-            // A period of -1 milliseconds makes the timer fire once after timeOut and never
-            // repeat.
-            m_AutoTimer.Change(timeOut, new TimeSpan(0, 0, 0, 0, -1)); 
+            // An infinite period makes the timer fire once after timeOut and never repeat.
+            m_AutoTimer.Change(timeOut, Timeout.InfiniteTimeSpan);
         }
 
         #region IDisposable Members
